@@ -8,6 +8,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Threading;
+using Updater.Enums;
 using Updater.Helpers;
 using Updater.Wpf;
 using System.Threading;
@@ -312,7 +313,7 @@ namespace Updater
                         try
                         {
                             // Пробуем закрыть родительский процесс
-                            if (App.ApplicationStarts == ApplicationStarts.REVIT)
+                            if (App.ApplicationStarts == ApplicationVar.Revit)
                             {
                                 // A REVIT host is started again with "-exit" instead of being
                                 // killed. The one-second delay gives it time to react before the
@@ -561,7 +562,7 @@ namespace Updater
                     }
                     
                     // Запускаем родительский процесс после установки
-                    if (File.Exists(App.ParentProcessPath) && App.ApplicationStarts == ApplicationStarts.REVIT)
+                    if (File.Exists(App.ParentProcessPath) && App.ApplicationStarts == ApplicationVar.Revit)
                     {
                         await System.Threading.Tasks.Task.Delay(200);
                         Process.Start(new ProcessStartInfo

@@ -166,7 +166,7 @@ namespace FutureCap.CaptureHost
         private sealed class CaptureCommand
         {
             public CaptureCommandType Type { get; private set; }
-            public HotkeyType? HotkeyType { get; private set; }
+            public HotkeyType? Hotkey { get; private set; }
             public ScreenshotRequest CardData { get; private set; }
             public static CaptureCommand Parse(string[] args)
             {
@@ -221,7 +221,7 @@ namespace FutureCap.CaptureHost
                 return new CaptureCommand
                 {
                     Type = CaptureCommandType.Capture,
-                    HotkeyType = hotkeyType,
+                    Hotkey = hotkeyType,
                     CardData = cardData
                 };
             }
@@ -285,8 +285,8 @@ namespace FutureCap.CaptureHost
                     break;
                 case CaptureCommandType.Capture:
                     RefreshRuntimeSettings();
-                    if (command.HotkeyType.HasValue)
-                        captureRunner?.RunCapture(command.HotkeyType.Value, command.CardData);
+                    if (command.Hotkey.HasValue)
+                        captureRunner?.RunCapture(command.Hotkey.Value, command.CardData);
                     break;
             }
         }

@@ -1,0 +1,10 @@
+namespace Updater.Enums
+{
+    public enum ApplicationVar
+    {
+        Undifined,
+        FutureBI,
+        FutureCap,
+        Revit
+    }
+}

@@ -1,0 +1,9 @@
+namespace Updater.Enums
+{
+    public enum Language
+    {
+        Russian,
+        English,
+        German
+    }
+}

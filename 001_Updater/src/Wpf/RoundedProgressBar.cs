@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Updater.Wpf
+{
+    public class RoundedProgressBar : ProgressBar
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the core library: the card data handed in with a capture.
+namespace FutureCap.Helpers
+{
+    public class ScreenshotRequest
+    {
+    }
+}
