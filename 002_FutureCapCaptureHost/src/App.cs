@@ -368,26 +368,28 @@ namespace FutureCap.CaptureHost
 
             try
             {
-                var p = System.Diagnostics.Process.GetProcessById(ownerPid.Value);
-                if (p == null || p.HasExited)
-                    return false;
-
-                // Guard against PID reuse using captured process creation time.
-                if (ownerStartTicksUtc.HasValue)
+                using (var p = System.Diagnostics.Process.GetProcessById(ownerPid.Value))
                 {
-                    try
-                    {
-                        var actualStart = p.StartTime.ToUniversalTime().Ticks;
-                        if (actualStart != ownerStartTicksUtc.Value)
-                            return false;
-                    }
-                    catch
-                    {
-                        // If we cannot read start time, still rely on exited flag above.
-                    }
-                }
+                    if (p == null || p.HasExited)
+                        return false;
 
-                return true;
+                    // Guard against PID reuse using captured process creation time.
+                    if (ownerStartTicksUtc.HasValue)
+                    {
+                        try
+                        {
+                            var actualStart = p.StartTime.ToUniversalTime().Ticks;
+                            if (actualStart != ownerStartTicksUtc.Value)
+                                return false;
+                        }
+                        catch
+                        {
+                            // If we cannot read start time, still rely on exited flag above.
+                        }
+                    }
+
+                    return true;
+                }
             }
             catch
             {
