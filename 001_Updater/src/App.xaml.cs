@@ -100,7 +100,9 @@ namespace Updater
                     if (e.Args.Length >= 5)
                     {
                         AppArguments = e.Args[4];
-                        MsiArguments = string.Join(" ", e.Args.Skip(5));
+                        // An argument with a space is quoted again, a property as NAME="value"
+                        MsiArguments = string.Join(" ", e.Args.Skip(5).Select(a => !a.Contains(" ") ? a
+                            : a.Contains("=") ? a.Insert(a.IndexOf('=') + 1, "\"") + "\"" : "\"" + a + "\""));
                     }
                     else
                     {
@@ -576,7 +578,7 @@ namespace Updater
             {
                 case ApplicationVar.FutureCap: return "FutureCapSetup.msi";
                 case ApplicationVar.FutureBI:  return "FutureBISetup.msi";
-                case ApplicationVar.Revit:     return "RevitFutureSetup.exe";
+                case ApplicationVar.Revit:     return "RevitFutureSetup.msi";
                 default: return "Setup.msi";
             }
         }

@@ -437,7 +437,7 @@ namespace Updater
                     // Загружаем файл асинхронно, только если его нет
                     if (!File.Exists(msiFilePath))
                     {
-                        await UpdateInstallFileAsync(msiFilePath);
+                        if (!await UpdateInstallFileAsync(msiFilePath)) return;
                     }
                 }
                 
@@ -469,7 +469,7 @@ namespace Updater
                     // The path is reset to the exact setup name, so the fresh download never lands
                     // on a differently named match found by the search.
                     msiFilePath = Path.Combine(parentDirectory, App.GetSetupName());
-                    await UpdateInstallFileAsync(msiFilePath);
+                    if (!await UpdateInstallFileAsync(msiFilePath)) return;
                     
                     // Проверяем файл в отдельном потоке
                     bool isBroken = await System.Threading.Tasks.Task.Run(() => App.IsMsiFileBroken(msiFilePath));
@@ -479,7 +479,7 @@ namespace Updater
                     // broken or unsigned, installation is abandoned.
                     if (isBroken || !isValid)
                     {
-                        OperationName = errSetup;
+                        MainMessage = errSetup;
                         TextMessageVis = true;
                         await System.Threading.Tasks.Task.Delay(2000);
                         CloseWindow();
@@ -490,7 +490,16 @@ namespace Updater
                 // The download fills the bar from 0 to 65, and the install timer then adds 1 every
                 // 400 ms until it reaches 100.
                 Progress = 65;
-                await StartUpdateAsync(msiFilePath);
+                if (!await StartUpdateAsync(msiFilePath))
+                {
+                    // msiexec could not open the package and it was deleted: it is downloaded,
+                    // checked and installed once more, and the window closes if that fails too.
+                    if (!await UpdateInstallFileAsync(msiFilePath)) return;
+                    if (App.IsMsiFileBroken(msiFilePath)
+                        || !await System.Threading.Tasks.Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath))
+                        || !await StartUpdateAsync(msiFilePath))
+                        CloseWindow();
+                }
             }
             finally
             {
@@ -560,9 +569,16 @@ namespace Updater
                         File.Delete(filePath);
                         return false;
                     }
+                    else
+                    {
+                        // Установка не удалась или отменена: родительский процесс не запускаем
+                        MainMessage = errSetup;
+                        TextMessageVis = true;
+                        await System.Threading.Tasks.Task.Delay(2000);
+                    }
                     
                     // Запускаем родительский процесс после установки
-                    if (File.Exists(App.ParentProcessPath) && App.ApplicationStarts == ApplicationVar.Revit)
+                    if (msiProcess.ExitCode == 0 && File.Exists(App.ParentProcessPath) && App.ApplicationStarts == ApplicationVar.Revit)
                     {
                         await System.Threading.Tasks.Task.Delay(200);
                         Process.Start(new ProcessStartInfo
@@ -592,7 +608,7 @@ namespace Updater
         }
 
         // Download file
-        private async System.Threading.Tasks.Task UpdateInstallFileAsync(string file)
+        private async System.Threading.Tasks.Task<bool> UpdateInstallFileAsync(string file)
         {
             IsShowSpeed = true;
             OperationName = loadOperation;
@@ -605,7 +621,7 @@ namespace Updater
                 TextMessageVis = true;
                 await System.Threading.Tasks.Task.Delay(2000);
                 CloseWindow();
-                return;
+                return false;
             }
 
             // The return value is shown directly as the operation name. It is either succLoad or
@@ -635,20 +651,21 @@ namespace Updater
                             break;
                         }
                     }
-                    // After six failed downloads in total, the window closes. Control still
-                    // returns to the caller, which goes on to check the file.
+                    // After six failed downloads in total, the window closes and the caller is
+                    // told so with false.
                     if (!isSucc)
                     {
                         OperationName = errLoad;
                         await System.Threading.Tasks.Task.Delay(1000);
                         CloseWindow();
-                        return;
+                        return false;
                     }
                 }
             }
 
             IsShowSpeed = false;
             await System.Threading.Tasks.Task.Delay(1000);
+            return true;
         }
 
         // Update timer (показывает шкалу при обновлении в процентах)
