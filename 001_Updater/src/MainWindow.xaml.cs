@@ -50,9 +50,9 @@ namespace Updater
         {
             switch(App.ApplicationStarts)
             {
-                case ApplicationVar.Revit: Icon = LoadIconFromEmbeddedResource("Updater.Resources.mellenix_16.png"); break;
-                case ApplicationVar.FutureCap: Icon = LoadIconFromEmbeddedResource("Updater.Resources.futurecap_16.png"); break;
-                case ApplicationVar.FutureBI: Icon = LoadIconFromEmbeddedResource("Updater.Resources.futurebi_16.png"); break;
+                case ApplicationVar.Revit: Icon = LoadIconFromEmbeddedResource(EmbeddedResourcePrefix + "mellenix_16.png"); break;
+                case ApplicationVar.FutureCap: Icon = LoadIconFromEmbeddedResource(EmbeddedResourcePrefix + "futurecap_16.png"); break;
+                case ApplicationVar.FutureBI: Icon = LoadIconFromEmbeddedResource(EmbeddedResourcePrefix + "futurebi_16.png"); break;
                 default: return;
             }
         }
