@@ -237,8 +237,7 @@ namespace Updater
             ApplicationStarts = appVar;
 
             // Проверяем цифровую подпись исполняемого файла приложения по полному пути
-            bool signatureIsIncorrect = SigVerit.VerifyDigitalSignature(ParentProcessPath);
-            return signatureIsIncorrect;
+            return SigVerit.VerifyDigitalSignature(ParentProcessPath);
         }
 
         private bool CheckSingleInstance()
