@@ -57,7 +57,7 @@ namespace Updater
         /// <summary>
         /// Запускает отладочный режим: только визуальный прогресс 0% -> 100%, без скачивания и установки.
         /// </summary>
-        private async System.Threading.Tasks.Task RunViewDebugProgressOnlyAsync()
+        private async Task RunViewDebugProgressOnlyAsync()
         {
             // This shows the bar only. It fills 1% every 100 ms, reaching 100% after about ten
             // seconds, and stops early if the dispatcher is shutting down.
@@ -75,7 +75,7 @@ namespace Updater
                 if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished) break;
                 int value = p;
                 await dispatcher.InvokeAsync(() => Progress = value);
-                await System.Threading.Tasks.Task.Delay(100).ConfigureAwait(false);
+                await Task.Delay(100).ConfigureAwait(false);
             }
         }
 
@@ -255,13 +255,13 @@ namespace Updater
         private bool isShowSpeed;
         private System.Timers.Timer _parentProcessTimer;
         private System.Timers.Timer _progressTimer;
-        private System.Threading.Tasks.Task _progressUpdateTask;
-        private System.Threading.CancellationTokenSource _progressUpdateCancellation;
+        private Task _progressUpdateTask;
+        private CancellationTokenSource _progressUpdateCancellation;
 
         #endregion
         private bool textMessageVis;
 
-        private System.Threading.CancellationTokenSource cancellationToken;
+        private CancellationTokenSource cancellationToken;
         internal async void Start()
         {
             // The updater waits for the host only when both a host name and a process are given.
@@ -278,7 +278,7 @@ namespace Updater
             }
         }
 
-        private async System.Threading.Tasks.Task WaitForParentProcessCloseAsync()
+        private async Task WaitForParentProcessCloseAsync()
         {
             try
             {
@@ -324,14 +324,14 @@ namespace Updater
                                     Arguments = "-exit",
                                     UseShellExecute = true
                                 });
-                                await System.Threading.Tasks.Task.Delay(1000);
+                                await Task.Delay(1000);
                             }
                             else
                             {
                                 App.ParentProcess.Kill();
                                 // WaitForExit blocks, so it runs on the thread pool. It waits at
                                 // most one second and then the update attempt goes on.
-                                await System.Threading.Tasks.Task.Run(() => App.ParentProcess.WaitForExit(1000));
+                                await Task.Run(() => App.ParentProcess.WaitForExit(1000));
                             }
                         }
                         catch
@@ -353,7 +353,7 @@ namespace Updater
             }
         }
 
-        private async System.Threading.Tasks.Task ParentProcess_ExitedAsync(object sender, EventArgs e)
+        private async Task ParentProcess_ExitedAsync(object sender, EventArgs e)
         {
             // Останавливаем таймер, т.к. процесс закрылся
             if (_parentProcessTimer != null)
@@ -370,10 +370,10 @@ namespace Updater
             await StartUpdateProcessAsync();
         }
 
-        private async System.Threading.Tasks.Task StartUpdateProcessAsync()
+        private async Task StartUpdateProcessAsync()
         {
             // Проверяем, не запущен ли уже процесс обновления
-            if (System.Threading.Interlocked.CompareExchange(ref _updateProcessStarted, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _updateProcessStarted, 1, 0) != 0)
             {
                 // Процесс обновления уже запущен
                 return;
@@ -388,7 +388,7 @@ namespace Updater
                 if (App.ParentProcess != null && !App.ParentProcess.HasExited)
                 {
                     // Родительский процесс еще запущен, не начинаем обновление
-                    System.Threading.Interlocked.Exchange(ref _updateProcessStarted, 0);
+                    Interlocked.Exchange(ref _updateProcessStarted, 0);
                     return;
                 }
             }
@@ -401,7 +401,7 @@ namespace Updater
             if (!await _updateProcessSemaphore.WaitAsync(0))
             {
                 // Семафор уже захвачен, значит процесс обновления уже запущен
-                System.Threading.Interlocked.Exchange(ref _updateProcessStarted, 0);
+                Interlocked.Exchange(ref _updateProcessStarted, 0);
                 return;
             }
 
@@ -421,7 +421,7 @@ namespace Updater
                 }
                 
                 OperationName = startInsall;
-                await System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 
                 // Пробуем получить существующий файл
                 var msi = Directory.GetFiles(parentDirectory, App.GetSetupName(), SearchOption.TopDirectoryOnly);
@@ -446,7 +446,7 @@ namespace Updater
                 bool fileBroken = App.IsMsiFileBroken(msiFilePath);
                 if (!fileBroken)
                 {
-                    bool validSignature = await System.Threading.Tasks.Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath));
+                    bool validSignature = await Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath));
                     if (!validSignature)
                     {
                         string fileName = Path.GetFileName(msiFilePath);
@@ -465,15 +465,15 @@ namespace Updater
                 if (fileBroken)
                 {
                     OperationName = corruptedFile;
-                    await System.Threading.Tasks.Task.Delay(1500);
+                    await Task.Delay(1500);
                     // The path is reset to the exact setup name, so the fresh download never lands
                     // on a differently named match found by the search.
                     msiFilePath = Path.Combine(parentDirectory, App.GetSetupName());
                     if (!await UpdateInstallFileAsync(msiFilePath)) return;
                     
                     // Проверяем файл в отдельном потоке
-                    bool isBroken = await System.Threading.Tasks.Task.Run(() => App.IsMsiFileBroken(msiFilePath));
-                    bool isValid = await System.Threading.Tasks.Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath));
+                    bool isBroken = await Task.Run(() => App.IsMsiFileBroken(msiFilePath));
+                    bool isValid = await Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath));
                     
                     // After the second download there is no further retry. If the file is still
                     // broken or unsigned, installation is abandoned.
@@ -481,7 +481,7 @@ namespace Updater
                     {
                         MainMessage = errSetup;
                         TextMessageVis = true;
-                        await System.Threading.Tasks.Task.Delay(2000);
+                        await Task.Delay(2000);
                         CloseWindow();
                         return;
                     }
@@ -496,7 +496,7 @@ namespace Updater
                     // checked and installed once more, and the window closes if that fails too.
                     if (!await UpdateInstallFileAsync(msiFilePath)) return;
                     if (App.IsMsiFileBroken(msiFilePath)
-                        || !await System.Threading.Tasks.Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath))
+                        || !await Task.Run(() => SigVerit.VerifyDigitalSignature(msiFilePath))
                         || !await StartUpdateAsync(msiFilePath))
                         CloseWindow();
                 }
@@ -505,12 +505,12 @@ namespace Updater
             {
                 // Освобождаем семафор и сбрасываем флаг начала обновления
                 _updateProcessSemaphore.Release();
-                System.Threading.Interlocked.Exchange(ref _updateProcessStarted, 0);
+                Interlocked.Exchange(ref _updateProcessStarted, 0);
             }
         }
 
         // Start the update process
-        private async System.Threading.Tasks.Task<bool> StartUpdateAsync(string filePath)
+        private async Task<bool> StartUpdateAsync(string filePath)
         {
             OperationName = installOperation;
             
@@ -529,7 +529,7 @@ namespace Updater
                 UpdateTimer();
             }
             
-            await System.Threading.Tasks.Task.Delay(2000);
+            await Task.Delay(2000);
             try
             {
                 // Запускаем MSI файл без видимого окна
@@ -547,7 +547,7 @@ namespace Updater
                 if (msiProcess != null)
                 {
                     // Ждем завершения процесса асинхронно, не блокируя UI
-                    await System.Threading.Tasks.Task.Run(() => msiProcess.WaitForExit());
+                    await Task.Run(() => msiProcess.WaitForExit());
                     
                     // Проверяем код возврата
                     if (msiProcess.ExitCode == 0)
@@ -555,7 +555,7 @@ namespace Updater
                         // Установка успешна
                         OperationName = overSetup;
                         Progress = 100;
-                        await System.Threading.Tasks.Task.Delay(200);
+                        await Task.Delay(200);
                     }
                     else if (msiProcess.ExitCode == 1620)
                     {
@@ -564,7 +564,7 @@ namespace Updater
                         if (msiProcess != null && !msiProcess.HasExited)
                         {
                             msiProcess.Kill();
-                            await System.Threading.Tasks.Task.Delay(1000);
+                            await Task.Delay(1000);
                         }
                         File.Delete(filePath);
                         return false;
@@ -574,13 +574,13 @@ namespace Updater
                         // Установка не удалась или отменена: родительский процесс не запускаем
                         MainMessage = errSetup;
                         TextMessageVis = true;
-                        await System.Threading.Tasks.Task.Delay(2000);
+                        await Task.Delay(2000);
                     }
                     
                     // Запускаем родительский процесс после установки
                     if (msiProcess.ExitCode == 0 && File.Exists(App.ParentProcessPath) && App.ApplicationStarts == ApplicationVar.Revit)
                     {
-                        await System.Threading.Tasks.Task.Delay(200);
+                        await Task.Delay(200);
                         Process.Start(new ProcessStartInfo
                         {
                             FileName = App.ParentProcessPath,
@@ -601,25 +601,25 @@ namespace Updater
                 }
                 MainMessage = text;
                 TextMessageVis = true;
-                await System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
             }
             CloseWindow();
             return true;
         }
 
         // Download file
-        private async System.Threading.Tasks.Task<bool> UpdateInstallFileAsync(string file)
+        private async Task<bool> UpdateInstallFileAsync(string file)
         {
             IsShowSpeed = true;
             OperationName = loadOperation;
-            await System.Threading.Tasks.Task.Delay(200);
+            await Task.Delay(200);
             string url = App.UpdateUrl;
 
             if (string.IsNullOrEmpty(url) || url == "error")
             {
                 MainMessage = errLoad;
                 TextMessageVis = true;
-                await System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 CloseWindow();
                 return false;
             }
@@ -630,7 +630,7 @@ namespace Updater
             if (string.IsNullOrEmpty(OperationName) || OperationName == errLoad)
             {
                 OperationName = errLoad;
-                await System.Threading.Tasks.Task.Delay(1000);
+                await Task.Delay(1000);
                 // The initial download is followed by up to five more attempts. Clearing tryToLoad
                 // stops the loop after the current attempt.
                 if (tryToLoad)
@@ -656,7 +656,7 @@ namespace Updater
                     if (!isSucc)
                     {
                         OperationName = errLoad;
-                        await System.Threading.Tasks.Task.Delay(1000);
+                        await Task.Delay(1000);
                         CloseWindow();
                         return false;
                     }
@@ -664,7 +664,7 @@ namespace Updater
             }
 
             IsShowSpeed = false;
-            await System.Threading.Tasks.Task.Delay(1000);
+            await Task.Delay(1000);
             return true;
         }
 
@@ -675,17 +675,17 @@ namespace Updater
             // a time.
             StopProgressTimer();
 
-            _progressUpdateCancellation = new System.Threading.CancellationTokenSource();
+            _progressUpdateCancellation = new CancellationTokenSource();
             var cancellationToken = _progressUpdateCancellation.Token;
 
             // Используем Task.Run вместо Timer для более надежной работы
-            _progressUpdateTask = System.Threading.Tasks.Task.Run(async () =>
+            _progressUpdateTask = Task.Run(async () =>
             {
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     try
                     {
-                        await System.Threading.Tasks.Task.Delay(400, cancellationToken);
+                        await Task.Delay(400, cancellationToken);
                         
                         if (cancellationToken.IsCancellationRequested)
                             break;
@@ -809,14 +809,14 @@ namespace Updater
         }
 
         // Get an answer from server (async version)
-        private async System.Threading.Tasks.Task<string> GetAnswerByServerAsync(string url, string fileName)
+        private async Task<string> GetAnswerByServerAsync(string url, string fileName)
         {
             
             return await DownloadFileAsync(url, fileName);
         }
 
         // Download file with progress tracking (async with HttpClient)
-        private async System.Threading.Tasks.Task<string> DownloadFileAsync(string url, string fileName)
+        private async Task<string> DownloadFileAsync(string url, string fileName)
         {
             try
             {
@@ -901,7 +901,7 @@ namespace Updater
             StopProgressTimer();
             
             // Освобождаем флаг начала обновления
-            System.Threading.Interlocked.Exchange(ref _updateProcessStarted, 0);
+            Interlocked.Exchange(ref _updateProcessStarted, 0);
             
             // Закрываем приложение через отложенный вызов
             ApplicationCloser.SafeClose();

@@ -426,7 +426,7 @@ namespace FutureCap.CaptureHost
             try
             {
                 // Internal counter in the core library (PendingTransferCount).
-                var pendingProp = typeof(FutureCap.Helpers.InstanceManager)
+                var pendingProp = typeof(InstanceManager)
                     .GetProperty("PendingTransferCount", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
                 var value = pendingProp?.GetValue(null);
                 if (value is int i) return i;
